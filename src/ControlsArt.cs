@@ -201,9 +201,9 @@ internal static class ControlsArt
 		if (device is null || input is null) return -1;
 		for (int player = 0; player < Math.Min(Players.Length, input._playerInputs?.Length ?? 0); player++)
 		{
-			var inputs = input._playerInputs[player];
-			if (inputs._nonReboundActions?.CurrentDevice?.Pointer == device.Pointer
-				|| inputs._actions?.CurrentDevice?.Pointer == device.Pointer) return player;
+			var inputs = input._playerInputs[player]?.Item1;
+			if (inputs?._nonReboundActions?.CurrentDevice?.Pointer == device.Pointer
+				|| inputs?._actions?.CurrentDevice?.Pointer == device.Pointer) return player;
 		}
 		return -1;
 	}

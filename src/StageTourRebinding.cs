@@ -273,6 +273,14 @@ public sealed class RebindingPlugin : BasePlugin
         }
         catch (Exception a) when (a is IOException || a is UnauthorizedAccessException || a is CryptographicException)
         { Log.LogWarning("Rebinding disabled. The game build could not be verified. " + a.Message); return; }
+        Enable();
+    }
+
+    /// <summary>
+    /// Installs every patch and the driver; only Load calls it, after the build check.
+    /// </summary>
+    internal void Enable()
+    {
         var h = new Harmony("local.stagetour.rebinding");
         try
         {
