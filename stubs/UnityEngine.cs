@@ -80,19 +80,12 @@ namespace UnityEngine
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { active = value; Messages.Refresh(this); }
 
-        private void Attach(Component c) { c.owner = this; if (c is Transform && components.Count > 0) components[0] = c; else if (c is Transform) components.Insert(0, c); else components.Add(c); }
+        private void Attach(Component c) { c.owner = this; components.Add(c); }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(System.Type type)
         {
             var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, System.Type.EmptyTypes);
             var c = (Component)(ctor != null ? ctor.Invoke(null) : Activator.CreateInstance(type, IntPtr.Zero));
-            if (c is Transform t && components.Count > 0)
-            {
-                var old = transform;
-                foreach (var child in old.children) child.parentTransform = t;
-                t.children.AddRange(old.children); t.parentTransform = old.parentTransform;
-                if (old.parentTransform) old.parentTransform.children[old.parentTransform.children.IndexOf(old)] = t;
-            }
             Attach(c);
             Messages.Refresh(this);
             return c;
