@@ -48,4 +48,29 @@ public class SettingsTabTests
         Assert.True(Pane(scene).activeSelf);
         Assert.False(scene.Settings._generalSettingsTab.activeSelf);
     }
+
+    [Fact]
+    public void ThePreviewFollowsJoinsAndShowsEachDevicesOwnScheme()
+    {
+        var scene = Game.Start();
+        OpenSettings(scene);
+        Submit(Tab(scene));
+        Assert.Empty(Rows(scene));
+        LocalizationManager.Strings["Input.ControlScheme.Keyboard"] = "Clavier";
+        try
+        {
+            // A paired MIDI kit uses the MIDI scheme; two devices leave room for two bindings each.
+            scene.Join(0, Scene.Keyboard(), Instrument.Drums, Scene.Midi());
+            var bot = scene.Join(1, Scene.Gamepad(), Instrument.Gamepad);
+            bot.Profile.IsBot = true;
+            scene.MenuManager.ChangePlayerDevice(bot, 1);
+        }
+        finally { LocalizationManager.Strings.Remove("Input.ControlScheme.Keyboard"); }
+        Assert.Equal(new[]
+        {
+            "FourLaneDrums | Control Scheme | Keyboard | Clavier",
+            "FourLaneDrums | Control Scheme | MIDI Drum Kit | MIDI Drums",
+            "RedPad | Snare (38)", "YellowPad | High tom (48)"
+        }, Rows(scene));
+    }
 }
