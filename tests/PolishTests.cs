@@ -131,4 +131,65 @@ public class PolishTests
         dialog.Press("Cancel");
         Game.Frames();
     }
+
+    [Fact]
+    public void WithoutAKeyFaceARowDropsValueTextThatRepeatsItsLabel()
+    {
+        var scene = Game.Start();
+        var faces = Resources.FindObjectsOfTypeAll<Sprite>().Where(s => s.name == "T_UI_ControllerIcons_GenericKey").ToList();
+        faces.ForEach(s => s.name = "Other");
+        try
+        {
+            var row = Rows(Open(scene, Scene.Keyboard(), "FourLaneGamepad"))[0];
+            Assert.False(row.transform.Find("Keycap").gameObject.activeSelf);
+            Assert.Equal("d", row._icon._name.text);
+            Assert.Equal("", row._value.text);
+        }
+        finally { faces.ForEach(s => s.name = "T_UI_ControllerIcons_GenericKey"); Game.Start(); }
+    }
+
+    [Fact]
+    public void DrumLabelsOnlyNameMidiNotes()
+    {
+        Assert.Equal("Kick (36)", Polish.DrumLabel("<MidiDevice>/note36"));
+        Assert.Equal("MIDI 90", Polish.DrumLabel("<MidiDevice>/note090"));
+        Assert.Null(Polish.DrumLabel("<MidiDevice>/note128"));
+        Assert.Null(Polish.DrumLabel("<MidiDevice>/note-1"));
+        Assert.Null(Polish.DrumLabel("<Keyboard>/d"));
+        Assert.Null(Polish.DrumLabel(null));
+    }
+
+    [Fact]
+    public void APromptClosedBeforeItsFrameLeavesTheHintsAndAKeyOnlyLookupFallsBack()
+    {
+        var scene = Game.Start();
+        var page = Open(scene, Scene.Keyboard());
+        var navbar = scene.Menus.GetComponentInChildren<NavbarEntry>(true).gameObject;
+        page.StartRebindOperation(page.SelectedActionMap.m_Actions[0], 0);
+        page._rebindDialog.gameObject.SetActive(false);
+        Game.Frames(3);
+        Assert.True(navbar.activeSelf);
+        LocalizationManager.Strings["Menu.BindingsList.ControlPrompt"] = "Menu.BindingsList.ControlPrompt";
+        try
+        {
+            page.StartRebindOperation(page.SelectedActionMap.m_Actions[0], 0);
+            Assert.Equal("Bind a Control", page._rebindDialog._headerText.text);
+        }
+        finally { LocalizationManager.Strings.Remove("Menu.BindingsList.ControlPrompt"); }
+    }
+
+    [Fact]
+    public void ThePickerShowsAJoinedPlayersBadge()
+    {
+        var scene = Game.Start();
+        var keyboard = Scene.Keyboard();
+        scene.Join(0, keyboard, RebirthCommon.Info.Instrument.Gamepad);
+        var page = Open(scene, keyboard);
+        page.PromptSelectDevice();
+        Game.Frames();
+        var button = page._deviceSelectionDialog._mainNavGroup.transform.GetChild(0);
+        Assert.Equal("Player1_Icon", button.GetComponent<IconButtonComponent>()._icon.sprite.name);
+        Assert.Equal("Vocal Tutorial_Keyboard", button.Find("Device art").GetComponent<Image>().sprite.name);
+        page._deviceSelectionDialog.Press("Cancel");
+    }
 }
