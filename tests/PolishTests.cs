@@ -111,6 +111,11 @@ public class PolishTests
         panel.OnRefresh();
         Assert.Equal("Mine", label.text);
         Assert.True(label.enableAutoSizing);
+        label.text = "Input.ControlScheme.Mine";
+        Game.Frames();
+        Assert.Equal("Input.ControlScheme.Mine", label.text);
+        Game.Frames();
+        Assert.Equal("Mine", label.text);
     }
 
     [Fact]
