@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using RebirthClient.Common.Input;
+using RebirthClient.Common.Menu;
+using RebirthClient.Common.Menu.Dialogs;
+using RebirthClient.Menu.Bindings;
+using StandIn;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace TourKeys.Tests;
+
+public class EditorTests : IDisposable
+{
+    public void Dispose()
+    {
+        if (Directory.Exists(Game.Folder)) Directory.Delete(Game.Folder, true);
+        Game.Enable();
+    }
+
+    /// <summary>The bindings page on a keyboard, past its quiet period, optionally on a copy of the Keyboard scheme.</summary>
+    private static Scene Editor(bool copy = true)
+    {
+        var scene = Game.Start();
+        scene.Pages.Open(scene.Bindings._page);
+        scene.Bindings.SetInputDevice(Scene.Keyboard());
+        if (copy)
+        {
+            scene.Bindings.PromptCopyScheme();
+            var dialog = (TextEntryDialog)scene.Dialogs.Top;
+            dialog.InputField.text = "Mine";
+            dialog.Press("Copy");
+        }
+        Game.Frames(30);
+        return scene;
+    }
+
+    private static InputAction Action(Scene scene, string name) => scene.Input.DefaultActions.Asset.FindActionMap("Menu").FindAction(name);
+    private static string[] Paths(Scene scene, string group) => scene.Input.DefaultActions.Asset.m_ActionMaps.Where(m => m.name != "Settings")
+        .SelectMany(m => m.m_Bindings.Where(b => b.groups == group).Select(b => m.name + " " + b.path)).OrderBy(p => p).ToArray();
+    private static T Row<T>(Scene scene, int index) where T : Navigatable => scene.Bindings._bindingsList.transform.GetChild(index).GetComponent<T>();
+
+    [Fact]
+    public void ThePickerOffersRenameAndResetAndResetRestoresTheDefaults()
+    {
+        var scene = Editor();
+        var mine = scene.Bindings.SelectedControlScheme.bindingGroup;
+        var red = Action(scene, "Red");
+        red.ChangeBindingOnScheme(Enumerable.Range(0, red.bindings.Count).First(i => red.bindings[i].groups == mine), scene.Bindings.SelectedControlScheme, "<Keyboard>/a");
+        Assert.NotEqual(Paths(scene, "Keyboard"), Paths(scene, mine));
+        scene.Bindings.PromptSelectScheme();
+        Assert.Equal(new[] { "Rename current scheme", "Reset current scheme" }, scene.Dialogs.Top.Buttons[^2..]);
+        scene.Dialogs.Top.Press("Reset current scheme");
+        var dialog = scene.Dialogs.Top;
+        Assert.Equal("Replace all bindings in Mine with the Keyboard defaults?", dialog.Message);
+        dialog.Press("Reset");
+        Assert.False(scene.Dialogs.IsDialogOpen);
+        Assert.Equal(Paths(scene, "Keyboard"), Paths(scene, mine));
+    }
+
+    [Fact]
+    public void DeletingTheSelectedSchemeFallsBackToAStockScheme()
+    {
+        var scene = Editor();
+        var mine = scene.Bindings.SelectedControlScheme.bindingGroup;
+        scene.Bindings.PromptEditCurrentScheme();
+        scene.Dialogs.Top.Press("Delete scheme");
+        Assert.Equal("Keyboard", scene.Bindings.SelectedControlScheme.bindingGroup);
+        Assert.DoesNotContain(scene.Bindings._supportedSchemes, s => s.bindingGroup == mine);
+        Assert.NotEmpty(scene.Bindings._bindingsList._bindingsData);
+    }
+
+    [Fact]
+    public void SubmitsAreSwallowedForAWhileAfterADeviceIsChosen()
+    {
+        var scene = Game.Start();
+        scene.Pages.Open(scene.Bindings._page);
+        scene.Bindings.SetInputDevice(Scene.Keyboard());
+        Assert.Equal(1, scene.Bindings._page.InputResets);
+        Assert.Equal(1, scene.Bindings._requiredInputCount);
+        Assert.True(Row<BindingNavItem>(scene, 1).OnSubmit());
+        Assert.False(scene.Bindings._rebindDialog.gameObject.activeSelf);
+        Game.Frames(25);
+        Row<BindingNavItem>(scene, 1).OnSubmit();
+        Assert.True(scene.Bindings._rebindDialog.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void AKeyboardStepJumpsToTheNextActionsHeader()
+    {
+        var scene = Editor(copy: false);
+        var nav = scene.Bindings._bindingsList.NavGroup;
+        Assert.True(nav.Jump(1, false, SelectionOrigin.Keyboard));
+        Assert.Equal(2, nav.SelectedElement);
+        Assert.True(nav.Jump(-1, false, SelectionOrigin.Keyboard));
+        Assert.Equal(0, nav.SelectedElement);
+    }
+
+    [Fact]
+    public void SubmittingAnActionOnACustomSchemeOpensItsBindingChooser()
+    {
+        var scene = Editor();
+        var green = Action(scene, "Green");
+        Assert.True(Row<ActionNavItem>(scene, 0).OnSubmit());
+        var dialog = scene.Dialogs.Top;
+        Assert.Equal("Green", dialog.Title);
+        Assert.Equal(new[] { "Cancel", "enter", "Add New Binding" }, dialog.Buttons);
+        Assert.False(scene.Bindings._rebindDialog.gameObject.activeSelf);
+        dialog.Press("enter");
+        Assert.False(scene.Dialogs.IsDialogOpen);
+        var op = scene.Bindings._rebindOperation;
+        Assert.Same(green, op._action);
+        Assert.Equal(scene.Bindings.SelectedControlScheme.bindingGroup, green.bindings[op._bindingIndex].groups);
+    }
+}
