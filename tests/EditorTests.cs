@@ -113,4 +113,64 @@ public class EditorTests : IDisposable
         Assert.Same(green, op._action);
         Assert.Equal(scene.Bindings.SelectedControlScheme.bindingGroup, green.bindings[op._bindingIndex].groups);
     }
+
+    [Fact]
+    public void StockSchemesCancelsAndStaleClicksLeaveSchemesAlone()
+    {
+        var scene = Editor(copy: false);
+        scene.Bindings.PromptSelectScheme();
+        Assert.DoesNotContain("Reset current scheme", scene.Dialogs.Top.Buttons);
+        scene.Dialogs.Top.Dismiss();
+
+        scene = Editor();
+        var mine = scene.Bindings.SelectedControlScheme;
+        var before = Paths(scene, mine.bindingGroup);
+        scene.Bindings.PromptSelectScheme();
+        scene.Dialogs.Top.Press("Reset current scheme");
+        scene.Dialogs.Top.Press("Cancel");
+        Assert.False(scene.Dialogs.IsDialogOpen);
+        // A row clicked after the page switched schemes does nothing.
+        scene.Bindings.PromptSelectScheme();
+        var picker = scene.Dialogs.Top;
+        scene.Bindings.SetControlScheme(scene.Bindings._supportedSchemes[0]);
+        picker.Press("Rename current scheme");
+        Assert.Same(picker, scene.Dialogs.Top);
+        picker.Dismiss();
+        // Deleting with another scheme selected keeps the page's selection.
+        scene.Bindings.PromptEditCurrentScheme();
+        scene.Dialogs.Top.Dismiss();
+        scene.Input.DefaultActions.DeleteControlScheme(mine);
+        Assert.Equal("Keyboard", scene.Bindings.SelectedControlScheme.bindingGroup);
+        Assert.Contains(scene.Bindings._supportedSchemes, s => s.bindingGroup == mine.bindingGroup);
+        Assert.Equal(before.Length, Paths(scene, "Keyboard").Length);
+    }
+
+    [Fact]
+    public void OnlyKeyboardSingleStepsJumpAndStockActionsKeepTheGamesHandler()
+    {
+        var scene = Editor(copy: false);
+        var nav = scene.Bindings._bindingsList.NavGroup;
+        Assert.True(nav.Jump(1, false, SelectionOrigin.Controller));
+        Assert.Equal(1, nav.SelectedElement);
+        Assert.True(nav.Jump(2, false, SelectionOrigin.Keyboard));
+        Assert.Equal(3, nav.SelectedElement);
+        // Past the last header without wrap the cursor stays; with wrap it reaches the first header.
+        var last = nav.ElementCount - 1;
+        nav.SelectNavigatable(Row<Navigatable>(scene, last), true, SelectionOrigin.Keyboard);
+        Assert.False(nav.Jump(1, false, SelectionOrigin.Keyboard));
+        Assert.Equal(last, nav.SelectedElement);
+        Assert.True(nav.Jump(1, true, SelectionOrigin.Keyboard));
+        Assert.Equal(0, nav.SelectedElement);
+
+        // On a stock scheme an action submit adds a binding as the game does.
+        Row<ActionNavItem>(scene, 0).OnSubmit();
+        Assert.False(scene.Dialogs.IsDialogOpen);
+        Assert.Equal(-1, scene.Bindings._rebindOperation._bindingIndex);
+        // Keyboard navigation inside the page ends a quiet period.
+        scene.Bindings._rebindDialog.gameObject.SetActive(false);
+        scene.Bindings.SetInputDevice(scene.Bindings.SelectedDevice);
+        nav.Jump(1, false, SelectionOrigin.Keyboard);
+        Row<BindingNavItem>(scene, 1).OnSubmit();
+        Assert.Equal(0, scene.Bindings._rebindOperation._bindingIndex);
+    }
 }
