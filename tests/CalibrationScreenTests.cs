@@ -1,0 +1,48 @@
+using System.Linq;
+using RebirthClient.Common.Menu;
+using RebirthClient.Common.Menu.Pages;
+using RebirthCommon.Info;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace TourKeys.Tests;
+
+public class CalibrationScreenTests
+{
+    private static Transform Content(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName + "/Viewport/Content");
+    private static void Submit(Transform button) { button.GetComponent<ButtonNavigatable>().OnSubmit(); Game.Frames(); }
+
+    /// <summary>Opens settings, the controls tab and its Instrument Calibration button.</summary>
+    private static void OpenTiming(Scene scene)
+    {
+        scene.MainMenu.GetComponent<Page>().PushPage(scene.Settings._page.PageConfig);
+        Game.Frames();
+        Submit(scene.Settings.transform.Find("SafeZone/Sidebar/" + SettingsEntry.EntryName));
+        Submit(Content(scene).Find("Instrument Calibration"));
+    }
+
+    /// <summary>The shown instrument options' labels.</summary>
+    private static string[] Options(Scene scene) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
+        .Where(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf)
+        .Select(t => t.Find("Text").GetComponent<TMP_Text>().text).ToArray();
+
+    private static Transform Option(Scene scene, string label) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
+        .First(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf && t.Find("Text").GetComponent<TMP_Text>().text.StartsWith(label));
+
+    [Fact]
+    public void TheDevicesListShowsEachJoinedInstrumentAndOpensOne()
+    {
+        var scene = Game.Start();
+        scene.Join(0, Scene.Keyboard(), Instrument.Gamepad);
+        scene.Join(1, Scene.Gamepad(), Instrument.Gamepad);
+        OpenTiming(scene);
+        var shown = Options(scene);
+        Assert.Equal(2, shown.Length);
+        Assert.StartsWith("P1     Keyboard     ·     ", shown[0]);
+        Assert.StartsWith("P2     Controller", shown[1]);
+        Submit(Option(scene, "P2"));
+        Assert.Equal(new[] { "Calibrate instrument", "Adjust timing manually", "Rename instrument", "Change instrument" }, Options(scene).Where(o => o != "Use player timing"));
+    }
+}
