@@ -1,10 +1,13 @@
 using System.Linq;
 using RebirthClient.Common.Menu;
 using RebirthClient.Common.Menu.Pages;
+using RebirthClient.Common.Menu.Dialogs;
 using RebirthCommon.Info;
 using StandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Layouts;
 using Xunit;
 
 namespace TourKeys.Tests;
@@ -31,6 +34,17 @@ public class CalibrationScreenTests
     private static Transform Option(Scene scene, string label) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
         .First(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf && t.Find("Text").GetComponent<TMP_Text>().text.StartsWith(label));
 
+    private static InputDevice Plug(string product) => InputSystem.AddDevice(
+        new InputDevice("Gamepad", product, "!buttonSouth") { description = new InputDeviceDescription { interfaceName = "HID", product = product } });
+    private static void Pick(Scene scene, string label) => Submit(Option(scene, label));
+    private static void Enter(Scene scene, string text, string button)
+    {
+        var dialog = (TextEntryDialog)scene.Dialogs.Top;
+        dialog.InputField.text = text;
+        dialog.Press(button);
+        Game.Frames();
+    }
+
     [Fact]
     public void TheDevicesListShowsEachJoinedInstrumentAndOpensOne()
     {
@@ -44,5 +58,30 @@ public class CalibrationScreenTests
         Assert.StartsWith("P2     Controller", shown[1]);
         Submit(Option(scene, "P2"));
         Assert.Equal(new[] { "Calibrate instrument", "Adjust timing manually", "Rename instrument", "Change instrument" }, Options(scene).Where(o => o != "Use player timing"));
+    }
+
+    [Fact]
+    public void ManualTimingNudgesTakesANumberSavesAndReturnsToPlayerTiming()
+    {
+        var scene = Game.Start();
+        var pad = Plug("Calib Manual Pad");
+        scene.Join(0, pad, Instrument.Guitar).Profile.InputCalibrationMilliseconds = 10;
+        OpenTiming(scene);
+        Pick(scene, "Adjust timing manually");
+        Pick(scene, "Increase by 1 ms");
+        Pick(scene, "Increase by 1 ms");
+        Pick(scene, "Decrease by 1 ms");
+        Pick(scene, "Enter a number");
+        Assert.Equal("11", ((TextEntryDialog)scene.Dialogs.Top).InputField.text);
+        Enter(scene, "045", "Set timing");
+        Pick(scene, "Save timing");
+        Assert.Equal(45, InstrumentStore.Offset(pad));
+        Assert.Equal("Timing saved for all players.", scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName).GetComponentsInChildren<TMP_Text>().Select(t => t.text).FirstOrDefault(t => t.StartsWith("Timing saved")));
+        Game.Frames();
+        Pick(scene, "Use player timing");
+        scene.Dialogs.Top.Press("Use player timing");
+        Game.Frames();
+        Assert.Null(InstrumentStore.Offset(pad));
+        Assert.DoesNotContain("Use player timing", Options(scene));
     }
 }
