@@ -6,8 +6,6 @@ using RebirthCommon.Info;
 using StandIn;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Layouts;
 using Xunit;
 
 namespace TourKeys.Tests;
@@ -34,8 +32,6 @@ public class CalibrationScreenTests
     private static Transform Option(Scene scene, string label) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
         .First(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf && t.Find("Text").GetComponent<TMP_Text>().text.StartsWith(label));
 
-    private static InputDevice Plug(string product) => InputSystem.AddDevice(
-        new InputDevice("Gamepad", product, "!buttonSouth") { description = new InputDeviceDescription { interfaceName = "HID", product = product } });
     private static void Pick(Scene scene, string label) => Submit(Option(scene, label));
     private static void Enter(Scene scene, string text, string button)
     {
@@ -64,7 +60,7 @@ public class CalibrationScreenTests
     public void ManualTimingNudgesTakesANumberSavesAndReturnsToPlayerTiming()
     {
         var scene = Game.Start();
-        var pad = Plug("Calib Manual Pad");
+        var pad = InstrumentTests.Plug("Gamepad", "Calib Manual Pad");
         scene.Join(0, pad, Instrument.Guitar).Profile.InputCalibrationMilliseconds = 10;
         OpenTiming(scene);
         Pick(scene, "Adjust timing manually");

@@ -22,7 +22,7 @@ public class InstrumentTests
     private static InputDevice Device(string layout, string product, string serial = null, string capabilities = null, string vendor = "HID") =>
         new(layout, product, "!buttonSouth") { description = new InputDeviceDescription { interfaceName = vendor, product = product, serial = serial, capabilities = capabilities } };
 
-    private static InputDevice Plug(string layout, string product) => InputSystem.AddDevice(Device(layout, product));
+    internal static InputDevice Plug(string layout, string product) => InputSystem.AddDevice(Device(layout, product));
 
     private static int? SavedMilliseconds(string name) => JsonDocument.Parse(File.ReadAllText(Path.Combine(Game.Folder, "Instruments.json")))
         .RootElement.GetProperty("Instruments").EnumerateArray().Where(r => r.GetProperty("Name").GetString() == name)
