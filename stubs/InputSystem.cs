@@ -46,8 +46,8 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         private int pressedFrame = -1;
-        /// <summary>Presses the button in the current frame.</summary>
-        public void Press() => pressedFrame = Time.frameCount;
+        /// <summary>Presses the button; as with a queued input event, the next frame reads the press.</summary>
+        public void Press() => pressedFrame = Time.frameCount + 1;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
     }
 }

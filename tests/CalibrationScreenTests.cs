@@ -2,10 +2,14 @@ using System.Linq;
 using RebirthClient.Common.Menu;
 using RebirthClient.Common.Menu.Pages;
 using RebirthClient.Common.Menu.Dialogs;
+using RebirthClient.Menu.Calibration;
 using RebirthCommon.Info;
+using RebirthCommon.Parsing;
 using StandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 namespace TourKeys.Tests;
@@ -40,6 +44,8 @@ public class CalibrationScreenTests
         dialog.Press(button);
         Game.Frames();
     }
+
+    private static string Subtitle(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName + "/Controls Title/Subtitle").GetComponent<TMP_Text>().text;
 
     [Fact]
     public void TheDevicesListShowsEachJoinedInstrumentAndOpensOne()
@@ -79,5 +85,76 @@ public class CalibrationScreenTests
         Game.Frames();
         Assert.Null(InstrumentStore.Offset(pad));
         Assert.DoesNotContain("Use player timing", Options(scene));
+        }
+
+    [Fact]
+    public void TheMainMenuOffersToMatchAReturningTwinAndAButtonPressOnItMatchesTheName()
+    {
+        var scene = Game.Start();
+        var red = InstrumentTests.Plug("FiveFretGuitar", "Prompt Axe");
+        var blue = InstrumentTests.Plug("FiveFretGuitar", "Prompt Axe");
+        Game.Frames();
+        InstrumentStore.Rename(red, "Red Axe");
+        InstrumentStore.SetOffset(red, 20);
+        InstrumentStore.Rename(blue, "Blue Axe");
+        InstrumentStore.SetOffset(blue, 30);
+        InputSystem.RemoveDevice(red);
+        InputSystem.RemoveDevice(blue);
+        var back = InstrumentTests.Plug("FiveFretGuitar", "Prompt Axe");
+        scene.Join(0, back, Instrument.Guitar);
+        Game.Frames(40);
+        Assert.Equal("Match instrument", scene.Dialogs.Top?.Title);
+        scene.Dialogs.Top.Press("Match now");
+        Game.Frames(3);
+        Assert.Equal(new[] { "Blue Axe", "Red Axe", "Skip and use player timing" }, Options(scene).Order());
+        Pick(scene, "Blue Axe");
+        Assert.Equal("Press a fret, pad or button on Blue Axe. Back cancels.", Subtitle(scene));
+        Game.Frames(3);
+        ((ButtonControl)back.allControls.First(c => c.name == "buttonSouth")).Press();
+        Game.Frames(2);
+        Assert.False(InstrumentStore.NeedsMatch(back));
+        Assert.Equal(30, InstrumentStore.Offset(back));
+        Assert.Equal("Blue Axe matched. Its saved timing is active.", Subtitle(scene));
+    }
+
+    [Fact]
+    public void GuidedCaptureSelectsThePlayersTabAndBringsTheMeasuredTimingBackToSave()
+    {
+        var scene = Game.Start();
+        var pad = InstrumentTests.Plug("Gamepad", "Calib Guided Pad");
+        var player = scene.Join(0, pad, Instrument.Guitar);
+        player.Profile.InputCalibrationMilliseconds = 10;
+        OpenTiming(scene);
+        Pick(scene, "Calibrate instrument");
+        Game.Frames(2);
+        var tab = scene.Calibration._tabs.ToArray().Single(t => t.Selected);
+        Assert.Same(player, tab.GetPlayer());
+        Assert.Equal(DeviceTypeForCalibration.Controller, tab.DeviceType);
+        tab.Adjust._lastLatencyResult = Microseconds.FromMilliseconds(23.4);
+        tab.Adjust.StoreResults();
+        Game.Frames(3);
+        Assert.Equal(10, player.Profile.InputCalibrationMilliseconds);
+        Assert.Equal("Review the result and save it for everyone using this instrument.", Subtitle(scene));
+        Pick(scene, "Save timing");
+        Assert.Equal(23, InstrumentStore.Offset(pad));
+    }
+
+    [Fact]
+    public void RenamingThroughTheScreenSavesTheNameAndARefusedNameIsShown()
+    {
+        var scene = Game.Start();
+        var pad = InstrumentTests.Plug("Gamepad", "Calib Rename Pad");
+        scene.Join(0, pad, Instrument.Guitar);
+        OpenTiming(scene);
+        Pick(scene, "Rename instrument");
+        Assert.Equal(InstrumentStore.Name(pad), ((TextEntryDialog)scene.Dialogs.Top).InputField.text);
+        Enter(scene, "  Rename Pad ", "Save name");
+        Assert.Equal("Rename Pad", InstrumentStore.Name(pad));
+        Assert.Equal("Name saved. Your timing is unchanged.", Subtitle(scene));
+        Game.Frames();
+        Pick(scene, "Rename instrument");
+        Enter(scene, "<b>Pad</b>", "Save name");
+        Assert.Equal("Rename Pad", InstrumentStore.Name(pad));
+        Assert.Equal("Instrument Calibration", scene.Dialogs.Top?.Title);
     }
 }
