@@ -22,10 +22,7 @@ public class BindingTests : IDisposable
     private static TextEntryDialog Name(Scene scene, Action prompt, string name, string button)
     {
         prompt();
-        var dialog = (TextEntryDialog)scene.Dialogs.Top;
-        dialog.InputField.text = name;
-        dialog.Press(button);
-        return dialog;
+        return Game.Enter(scene, name, button);
     }
 
     /// <summary>The bindings page open on a keyboard, optionally editing a copy of the Keyboard scheme.</summary>

@@ -39,9 +39,7 @@ public class CalibrationScreenTests
     private static void Pick(Scene scene, string label) => Submit(Option(scene, label));
     private static void Enter(Scene scene, string text, string button)
     {
-        var dialog = (TextEntryDialog)scene.Dialogs.Top;
-        dialog.InputField.text = text;
-        dialog.Press(button);
+        Game.Enter(scene, text, button);
         Game.Frames();
     }
 

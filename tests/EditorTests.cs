@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using RebirthClient.Common.Input;
 using RebirthClient.Common.Menu;
-using RebirthClient.Common.Menu.Dialogs;
 using RebirthClient.Menu.Bindings;
 using StandIn;
 using UnityEngine.InputSystem;
@@ -28,9 +27,7 @@ public class EditorTests : IDisposable
         if (copy)
         {
             scene.Bindings.PromptCopyScheme();
-            var dialog = (TextEntryDialog)scene.Dialogs.Top;
-            dialog.InputField.text = "Mine";
-            dialog.Press("Copy");
+            Game.Enter(scene, "Mine", "Copy");
         }
         Game.Frames(30);
         return scene;

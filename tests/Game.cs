@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using HarmonyLib;
+using RebirthClient.Common.Menu.Dialogs;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -42,6 +43,15 @@ internal static class Game
         if (plugin == null) Enable();
         Logs.Clear();
         return Scene.Load();
+    }
+
+    /// <summary>Types text into the top text-entry dialog and presses one of its buttons.</summary>
+    internal static TextEntryDialog Enter(Scene scene, string text, string button)
+    {
+        var dialog = (TextEntryDialog)scene.Dialogs.Top;
+        dialog.InputField.text = text;
+        dialog.Press(button);
+        return dialog;
     }
 
     internal static void Frames(int count = 1)

@@ -104,9 +104,7 @@ public class PolishTests
         Assert.False(label.enableAutoSizing);
         scene.Bindings.SetInputDevice(Scene.Keyboard());
         scene.Bindings.PromptNewScheme();
-        var dialog = (RebirthClient.Common.Menu.Dialogs.TextEntryDialog)scene.Dialogs.Top;
-        dialog.InputField.text = "Mine";
-        dialog.Press("Create");
+        Game.Enter(scene, "Mine", "Create");
         panel.SchemeName = "Mine";
         panel.OnRefresh();
         Assert.Equal("Mine", label.text);

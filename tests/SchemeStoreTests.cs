@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using RebirthClient.Common.Menu.Dialogs;
 using StandIn;
 using Xunit;
 
@@ -27,9 +26,7 @@ public class SchemeStoreTests : IDisposable
     private static void NewScheme(Scene scene, string name)
     {
         scene.Bindings.PromptCopyScheme();
-        var dialog = (TextEntryDialog)scene.Dialogs.Top;
-        dialog.InputField.text = name;
-        dialog.Press("Copy");
+        Game.Enter(scene, name, "Copy");
     }
 
     [Fact]

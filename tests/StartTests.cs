@@ -24,9 +24,7 @@ public class StartTests
         File.Delete(Path.Combine(Game.Folder, "Schemes.json"));
         scene.Bindings.SetInputDevice(StandIn.Scene.Keyboard());
         scene.Bindings.PromptNewScheme();
-        var dialog = (RebirthClient.Common.Menu.Dialogs.TextEntryDialog)scene.Dialogs.Top;
-        dialog.InputField.text = "Mine";
-        dialog.Press("Create");
+        Game.Enter(scene, "Mine", "Create");
         Game.Frames();
         Assert.Contains("\"Mine\"", File.ReadAllText(Path.Combine(Game.Folder, "Schemes.json")));
     }
