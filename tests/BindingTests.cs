@@ -26,7 +26,7 @@ public class BindingTests : IDisposable
     }
 
     /// <summary>The bindings page open on a keyboard, optionally editing a copy of the Keyboard scheme.</summary>
-    private static Scene Editor(string copy = "Mine")
+    internal static Scene Editor(string copy = "Mine")
     {
         var scene = Game.Start();
         scene.Pages.Open(scene.Bindings._page);
@@ -35,7 +35,7 @@ public class BindingTests : IDisposable
         return scene;
     }
 
-    private static InputAction Action(Scene scene, string name) =>
+    internal static InputAction Action(Scene scene, string name) =>
         scene.Input.DefaultActions.Asset.FindActionMap("Menu").FindAction(name);
 
     private static int Slot(Scene scene, InputAction action, string group = null) =>
@@ -76,14 +76,13 @@ public class BindingTests : IDisposable
         var dialog = Name(scene, scene.Bindings.PromptNewScheme, "  ", "Create");
         Assert.Same(dialog, scene.Dialogs.Top);
         Assert.StartsWith("Use 1–64 characters", dialog.Message);
-        dialog.InputField.text = "keyboard";
-        dialog.Press("Create");
+        Game.Enter(scene, "keyboard", "Create");
         Assert.Equal("That name is already in use. Choose another scheme name.", dialog.Message);
         dialog.Press("Cancel");
 
         scene.Bindings.PromptSelectScheme();
         scene.Dialogs.Top.Press("Rename current scheme");
-        Name(scene, () => { }, " Practice ", "Rename");
+        Game.Enter(scene, " Practice ", "Rename");
         Assert.False(scene.Dialogs.IsDialogOpen);
         Assert.Equal("Practice", scene.Bindings.SelectedControlScheme.name);
         Assert.Equal(1, scene.Input.DefaultActions.Asset.m_ControlSchemes.Count(s => s.name == "Practice"));
@@ -133,8 +132,7 @@ public class BindingTests : IDisposable
         var scene = Editor();
         var dialog = Name(scene, scene.Bindings.PromptNewScheme, "Pad\n", "Create");
         Assert.StartsWith("Use 1–64 characters", dialog.Message);
-        dialog.InputField.text = "mididrums";
-        dialog.Press("Create");
+        Game.Enter(scene, "mididrums", "Create");
         Assert.StartsWith("That name is already in use.", dialog.Message);
         dialog.Press("Cancel");
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using RebirthClient.Common.Menu;
-using RebirthClient.Common.Menu.Pages;
 using RebirthClient.Common.Menu.Dialogs;
 using RebirthClient.Menu.Calibration;
 using RebirthCommon.Info;
@@ -16,25 +15,24 @@ namespace TourKeys.Tests;
 
 public class CalibrationScreenTests
 {
-    private static Transform Content(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName + "/Viewport/Content");
+    private static Transform Content(Scene scene) => SettingsTabTests.Pane(scene).transform.Find("Viewport/Content");
     private static void Submit(Transform button) { button.GetComponent<ButtonNavigatable>().OnSubmit(); Game.Frames(); }
 
     /// <summary>Opens settings, the controls tab and its Instrument Calibration button.</summary>
     private static void OpenTiming(Scene scene)
     {
-        scene.MainMenu.GetComponent<Page>().PushPage(scene.Settings._page.PageConfig);
-        Game.Frames();
-        Submit(scene.Settings.transform.Find("SafeZone/Sidebar/" + SettingsEntry.EntryName));
+        SettingsTabTests.OpenSettings(scene);
+        Submit(SettingsTabTests.Tab(scene));
         Submit(Content(scene).Find("Instrument Calibration"));
     }
 
-    /// <summary>The shown instrument options' labels.</summary>
-    private static string[] Options(Scene scene) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
-        .Where(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf)
-        .Select(t => t.Find("Text").GetComponent<TMP_Text>().text).ToArray();
+    /// <summary>The shown instrument options.</summary>
+    private static Transform[] Shown(Scene scene) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
+        .Where(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf).ToArray();
 
-    private static Transform Option(Scene scene, string label) => Enumerable.Range(0, Content(scene).childCount).Select(Content(scene).GetChild)
-        .First(t => t.name.StartsWith("Instrument action") && t.gameObject.activeSelf && t.Find("Text").GetComponent<TMP_Text>().text.StartsWith(label));
+    private static string Label(Transform option) => option.Find("Text").GetComponent<TMP_Text>().text;
+    private static string[] Options(Scene scene) => Shown(scene).Select(Label).ToArray();
+    private static Transform Option(Scene scene, string label) => Shown(scene).First(t => Label(t).StartsWith(label));
 
     private static void Pick(Scene scene, string label) => Submit(Option(scene, label));
     private static void Enter(Scene scene, string text, string button)
@@ -43,7 +41,7 @@ public class CalibrationScreenTests
         Game.Frames();
     }
 
-    private static string Subtitle(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName + "/Controls Title/Subtitle").GetComponent<TMP_Text>().text;
+    private static string Subtitle(Scene scene) => SettingsTabTests.Pane(scene).transform.Find("Controls Title/Subtitle").GetComponent<TMP_Text>().text;
 
     [Fact]
     public void TheDevicesListShowsEachJoinedInstrumentAndOpensOne()
@@ -76,7 +74,7 @@ public class CalibrationScreenTests
         Enter(scene, "045", "Set timing");
         Pick(scene, "Save timing");
         Assert.Equal(45, InstrumentStore.Offset(pad));
-        Assert.Equal("Timing saved for all players.", scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName).GetComponentsInChildren<TMP_Text>().Select(t => t.text).FirstOrDefault(t => t.StartsWith("Timing saved")));
+        Assert.Equal("Timing saved for all players.", Subtitle(scene));
         Game.Frames();
         Pick(scene, "Use player timing");
         scene.Dialogs.Top.Press("Use player timing");

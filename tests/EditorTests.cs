@@ -21,19 +21,11 @@ public class EditorTests : IDisposable
     /// <summary>The bindings page on a keyboard, past its quiet period, optionally on a copy of the Keyboard scheme.</summary>
     private static Scene Editor(bool copy = true)
     {
-        var scene = Game.Start();
-        scene.Pages.Open(scene.Bindings._page);
-        scene.Bindings.SetInputDevice(Scene.Keyboard());
-        if (copy)
-        {
-            scene.Bindings.PromptCopyScheme();
-            Game.Enter(scene, "Mine", "Copy");
-        }
+        var scene = BindingTests.Editor(copy ? "Mine" : null);
         Game.Frames(30);
         return scene;
     }
 
-    private static InputAction Action(Scene scene, string name) => scene.Input.DefaultActions.Asset.FindActionMap("Menu").FindAction(name);
     private static string[] Paths(Scene scene, string group) => scene.Input.DefaultActions.Asset.m_ActionMaps.Where(m => m.name != "Settings")
         .SelectMany(m => m.m_Bindings.Where(b => b.groups == group).Select(b => m.name + " " + b.path)).OrderBy(p => p).ToArray();
     private static T Row<T>(Scene scene, int index) where T : Navigatable => scene.Bindings._bindingsList.transform.GetChild(index).GetComponent<T>();
@@ -43,7 +35,7 @@ public class EditorTests : IDisposable
     {
         var scene = Editor();
         var mine = scene.Bindings.SelectedControlScheme.bindingGroup;
-        var red = Action(scene, "Red");
+        var red = BindingTests.Action(scene, "Red");
         red.ChangeBindingOnScheme(Enumerable.Range(0, red.bindings.Count).First(i => red.bindings[i].groups == mine), scene.Bindings.SelectedControlScheme, "<Keyboard>/a");
         Assert.NotEqual(Paths(scene, "Keyboard"), Paths(scene, mine));
         scene.Bindings.PromptSelectScheme();
@@ -98,7 +90,7 @@ public class EditorTests : IDisposable
     public void SubmittingAnActionOnACustomSchemeOpensItsBindingChooser()
     {
         var scene = Editor();
-        var green = Action(scene, "Green");
+        var green = BindingTests.Action(scene, "Green");
         Assert.True(Row<ActionNavItem>(scene, 0).OnSubmit());
         var dialog = scene.Dialogs.Top;
         Assert.Equal("Green", dialog.Title);

@@ -12,15 +12,15 @@ namespace TourKeys.Tests;
 
 public class SettingsTabTests
 {
-    private static void OpenSettings(Scene scene)
+    internal static void OpenSettings(Scene scene)
     {
         scene.MainMenu.GetComponent<Page>().PushPage(scene.Settings._page.PageConfig);
         Game.Frames();
     }
 
     private static Transform Sidebar(Scene scene) => scene.Settings.transform.Find("SafeZone/Sidebar");
-    private static Transform Tab(Scene scene) => Sidebar(scene).Find(SettingsEntry.EntryName);
-    private static GameObject Pane(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName).gameObject;
+    internal static Transform Tab(Scene scene) => Sidebar(scene).Find(SettingsEntry.EntryName);
+    internal static GameObject Pane(Scene scene) => scene.Settings.transform.Find("SafeZone/Panes/" + SettingsEntry.PaneName).gameObject;
     private static void Submit(Transform button) => button.GetComponent<ButtonNavigatable>().OnSubmit();
     private static Transform Configure(Scene scene) => Pane(scene).transform.Find("Viewport/Content/Control Configuration");
 
