@@ -150,11 +150,17 @@ internal static class ControlsArt
 	internal static Sprite Badge(int index) => index >= 0 && index < Players.Length ? Get(Players[index]) : null;
 
 	/// <summary>
-	/// Other instruments use their enum name as the sprite name; for example FiveFretRhythm looks
-	/// up "FiveFretRhythm".
+	/// The gamepad instruments use their pad badges; other instruments use their enum name as the
+	/// sprite name, so for example FiveFretRhythm looks up "FiveFretRhythm".
 	/// </summary>
 	internal static Sprite InstrumentBadge(Instrument instrument)
-		=> Get(instrument == Instrument.Vocals ? "Vocals" : instrument.ToString());
+		=> Get(instrument switch
+		{
+			Instrument.Vocals => "Vocals",
+			Instrument.FourLaneGamepad => "FourLanePad",
+			Instrument.FiveLaneGamepad => "FiveLanePad",
+			_ => instrument.ToString()
+		});
 
 	internal static Sprite InstrumentArt(Instrument instrument, InputDevice device)
 	{

@@ -225,6 +225,7 @@ internal static class SchemeTools
 
             var plain = new List<InputBinding>();
             var copies = new List<InputBinding>();
+            bool retagged = false;
             foreach (InputBinding source_binding in map.m_Bindings)
             {
                 // A null groups string is read as empty.
@@ -239,6 +240,7 @@ internal static class SchemeTools
                     }
 
                     source_binding.groups = string.Join(";", groups.Where(g => g != id));
+                    retagged = true;
                 }
 
                 plain.Add(source_binding);
@@ -250,8 +252,8 @@ internal static class SchemeTools
                 }
             }
 
-            // A map with nothing queued and nothing dropped keeps its array.
-            if (copies.Count == 0 && plain.Count == map.m_Bindings.Length)
+            // A map with nothing queued, dropped or retagged keeps its array.
+            if (copies.Count == 0 && plain.Count == map.m_Bindings.Length && !retagged)
             {
                 continue;
             }

@@ -38,6 +38,11 @@ public class EditorTests : IDisposable
         var red = BindingTests.Action(scene, "Red");
         red.ChangeBindingOnScheme(Enumerable.Range(0, red.bindings.Count).First(i => red.bindings[i].groups == mine), scene.Bindings.SelectedControlScheme, "<Keyboard>/a");
         Assert.NotEqual(Paths(scene, "Keyboard"), Paths(scene, mine));
+        // A binding shared with this scheme, in a map the preset leaves empty, loses the scheme.
+        var drums = scene.Input.DefaultActions.Asset.FindActionMap("FourLaneDrums");
+        var shared = drums.m_Bindings[0];
+        shared.groups += ";" + mine;
+        drums.m_Bindings[0] = shared;
         scene.Bindings.PromptSelectScheme();
         Assert.Equal(new[] { "Rename current scheme", "Reset current scheme" }, scene.Dialogs.Top.Buttons[^2..]);
         scene.Dialogs.Top.Press("Reset current scheme");
@@ -46,6 +51,7 @@ public class EditorTests : IDisposable
         dialog.Press("Reset");
         Assert.False(scene.Dialogs.IsDialogOpen);
         Assert.Equal(Paths(scene, "Keyboard"), Paths(scene, mine));
+        Assert.Equal("MidiDrums", drums.m_Bindings[0].groups);
     }
 
     [Fact]
