@@ -68,8 +68,8 @@ internal sealed class Scheme
                     var action = binding.action;
                     if (action?.StartsWith("{") == true) action = map.FindAction(action, true).name;
                     var key = map.name + "/" + action;
-                    if (!scheme.Actions.TryGetValue(key, out var stroke)) scheme.Actions.Add(key, stroke = []);
-                    stroke.Add(new() { Name = binding.name, Path = binding.effectivePath, Interactions = binding.effectiveInteractions,
+                    if (!scheme.Actions.TryGetValue(key, out var strokes)) scheme.Actions.Add(key, strokes = []);
+                    strokes.Add(new() { Name = binding.name, Path = binding.effectivePath, Interactions = binding.effectiveInteractions,
                         Processors = binding.effectiveProcessors, Composite = binding.isComposite, Part = binding.isPartOfComposite });
                 }
         }
@@ -101,7 +101,7 @@ internal sealed class Scheme
         var required = new[] { "Menu/Green", "Menu/Red", "Menu/Up", "Menu/Down", "Menu/Left", "Menu/Right", "Menu/Start" };
         foreach (var action in required)
         {
-            if (Actions.TryGetValue(action, out var strokes) && strokes.Any(route => !string.IsNullOrEmpty(route.Path))) continue;
+            if (Actions.TryGetValue(action, out var strokes) && strokes.Any(stroke => !string.IsNullOrEmpty(stroke.Path))) continue;
             if (!template.Bindings.ContainsKey(action)) continue;
             Actions[action] = [.. template.Bindings[action].Select(binding => new Stroke { Path = binding.Path, Name = binding.Name,
                 Interactions = binding.Interactions, Processors = binding.Processors, Composite = binding.IsComposite, Part = binding.IsPartOfComposite })];

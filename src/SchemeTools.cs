@@ -226,10 +226,10 @@ internal static class SchemeTools
             var plain = new List<InputBinding>();
             var copies = new List<InputBinding>();
             bool retagged = false;
-            foreach (InputBinding source_binding in map.m_Bindings)
+            foreach (InputBinding binding in map.m_Bindings)
             {
                 // A null groups string is read as empty.
-                string[] groups = (source_binding.groups ?? "").Split(';');
+                string[] groups = (binding.groups ?? "").Split(';');
                 if (groups.Contains(id))
                 {
                     // A binding that belongs only to this scheme is dropped. One shared with other
@@ -239,16 +239,16 @@ internal static class SchemeTools
                         continue;
                     }
 
-                    source_binding.groups = string.Join(";", groups.Where(g => g != id));
+                    binding.groups = string.Join(";", groups.Where(g => g != id));
                     retagged = true;
                 }
 
-                plain.Add(source_binding);
+                plain.Add(binding);
                 // The source test uses the split taken before the id was removed. A binding tagged
                 // C;K with source K is therefore both kept and queued for copying.
                 if (groups.Contains(source))
                 {
-                    copies.Add(source_binding);
+                    copies.Add(binding);
                 }
             }
 
