@@ -12,12 +12,12 @@ using System.Linq;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using RebirthClient.Common;
+using RebirthClient.Common.Menu.NavIcons;
 using RebirthClient.Common.Menu.PlayerPanels;
+using RebirthClient.Menu.Bindings;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using TMPro;
-using Stage_Menu = RebirthClient.Menu.Bindings;
-using Common_Menu = RebirthClient.Common.Menu;
 
 namespace TourKeys;
 
@@ -31,8 +31,8 @@ internal static class Polish
     /// <summary>
     /// Only the latest list is kept; a later call replaces an earlier one before Tick reaches it.
     /// </summary>
-    private static Stage_Menu.BindingsList refreshed;
-    private static Stage_Menu.BindingsPage listening;
+    private static BindingsList refreshed;
+    private static BindingsPage listening;
     private static int hintFrame;
     private static int layoutFrame;
 
@@ -84,7 +84,7 @@ internal static class Polish
         }
     }
 
-    private static void Updated(Stage_Menu.BindingsList __instance)
+    private static void Updated(BindingsList __instance)
     {
         refreshed = __instance;
         layoutFrame = Time.frameCount + 2;
@@ -94,7 +94,7 @@ internal static class Polish
     /// This is due in the current frame, so a recycle also pulls forward a restyle that Refresh had
     /// set two frames ahead.
     /// </summary>
-    private static void Recycled(Stage_Menu.BindingsList __instance)
+    private static void Recycled(BindingsList __instance)
     {
         refreshed = __instance;
         layoutFrame = Time.frameCount;
@@ -119,7 +119,7 @@ internal static class Polish
                 // encloses it.
                 foreach (var text in page.transform.root.GetComponentsInChildren<TMP_Text>().Where(text => text.text == "Navbar."))
                 {
-                    var entry = text.GetComponentInParent<Common_Menu.NavIcons.NavbarEntry>(true);
+                    var entry = text.GetComponentInParent<NavbarEntry>(true);
                     if (entry) entry.gameObject.SetActive(false);
                     else text.text = string.Empty;
                 }
@@ -139,11 +139,11 @@ internal static class Polish
         if (!list || !list.isActiveAndEnabled) return;
         SchemeStore.CheckDevice(list._page);
         ControlsArt.Page(list._page);
-        foreach (var action in list.GetComponentsInChildren<Stage_Menu.ActionNavItem>())
+        foreach (var action in list.GetComponentsInChildren<ActionNavItem>())
         {
             ControlsArt.ActionRow(action);
         }
-        foreach (var row in list.GetComponentsInChildren<Stage_Menu.BindingNavItem>())
+        foreach (var row in list.GetComponentsInChildren<BindingNavItem>())
         {
             Row(row);
         }
@@ -158,18 +158,18 @@ internal static class Polish
         ControlsArt.Install(patches);
         foreach (var panel in new[] { typeof(ControlSchemePanelMenu), typeof(MidiControlSchemePanelMenu) })
         {
-        patches.Patch(AccessTools.DeclaredMethod(panel, "OnRefresh"), postfix: new HarmonyMethod(typeof(Polish), nameof(PlayerPanel)));
+            patches.Patch(AccessTools.DeclaredMethod(panel, "OnRefresh"), postfix: new HarmonyMethod(typeof(Polish), nameof(PlayerPanel)));
         }
-        patches.Patch(AccessTools.Method(typeof(Stage_Menu.BindingsList), "Refresh"),
+        patches.Patch(AccessTools.Method(typeof(BindingsList), "Refresh"),
             postfix: new HarmonyMethod(typeof(Polish), nameof(Updated)));
-        patches.Patch(AccessTools.Method(typeof(Stage_Menu.BindingsList), "RebirthClient_Common_Menu_IDynamicNavProvider_InitializeListItemAt"),
+        patches.Patch(AccessTools.Method(typeof(BindingsList), "RebirthClient_Common_Menu_IDynamicNavProvider_InitializeListItemAt"),
             postfix: new HarmonyMethod(typeof(Polish), nameof(Recycled)));
-        patches.Patch(AccessTools.Method(typeof(Stage_Menu.BindingsPage), "OnEnable"),
+        patches.Patch(AccessTools.Method(typeof(BindingsPage), "OnEnable"),
             postfix: new HarmonyMethod(typeof(Polish), nameof(Title)));
-        patches.Patch(AccessTools.Method(typeof(Stage_Menu.BindingsPage), "StartRebindOperation"),
+        patches.Patch(AccessTools.Method(typeof(BindingsPage), "StartRebindOperation"),
             postfix: new HarmonyMethod(typeof(Polish), nameof(Prompt)));
-        patches.Patch(AccessTools.Method(typeof(Stage_Menu.BindingNavItem), "Initialize",
-            [typeof(Stage_Menu.BindingsPage), typeof(InputAction), typeof(int)]),
+        patches.Patch(AccessTools.Method(typeof(BindingNavItem), "Initialize",
+            [typeof(BindingsPage), typeof(InputAction), typeof(int)]),
             postfix: new HarmonyMethod(typeof(Polish), nameof(Row)));
     }
 
@@ -181,7 +181,7 @@ internal static class Polish
             && !string.IsNullOrWhiteSpace(text)
             && text != key ? text : fallback;
 
-    private static void Title(Stage_Menu.BindingsPage __instance)
+    private static void Title(BindingsPage __instance)
     {
         ControlsArt.Page(__instance);
         var heading = __instance.transform.Find("MenuBase/Title Container");
@@ -197,7 +197,7 @@ internal static class Polish
     /// The header changes only while it still shows the raw key. Without a dialog or header, no
     /// hint hiding is scheduled.
     /// </summary>
-    private static void Prompt(Stage_Menu.BindingsPage __instance)
+    private static void Prompt(BindingsPage __instance)
     {
         var dialog = __instance._rebindDialog;
         if (!dialog || !dialog._headerText) return;
@@ -212,7 +212,7 @@ internal static class Polish
     /// when another enabled, active label shows the same text, ignoring case. On a MIDI device in
     /// the FourLaneDrums map, the value shows the drum name for the binding's path.
     /// </summary>
-    private static void Row(Stage_Menu.BindingNavItem __instance)
+    private static void Row(BindingNavItem __instance)
     {
         var value = __instance._value;
         var page = __instance._page;
