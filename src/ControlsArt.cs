@@ -398,18 +398,17 @@ internal static class ControlsArt
 			Box(value.rectTransform, x, y, w, 48);
 		}
 		var device = page.SelectedDevice;
-		Transform type = right.Find("Device"), layout = right.Find("Control Scheme"),
+		Transform deviceField = right.Find("Device"), schemeField = right.Find("Control Scheme"),
 			mapField = right.Find("Action Map"), rows = right.Find("Bindings List");
-		if (!type || !layout || !mapField || !rows) return;
+		if (!deviceField || !schemeField || !mapField || !rows) return;
 		if (right.Find("Controls Panel") == null)
 		{
-			foreach (Transform field in new[] { type, layout, mapField })
+			foreach (Transform field in new[] { deviceField, schemeField, mapField })
 			{
-				var component = (Component)field;
-				component.GetComponent<Graphic>().enabled = false;
+				field.GetComponent<Graphic>().enabled = false;
 				// One-time work: the stock field backgrounds are hidden and the fields shrunk so
 				// they fit inside the 106-high panel.
-				component.GetComponent<FlexUi.FlexLayout>().Height = (Yoga.YGValue)30;
+				field.GetComponent<FlexUi.FlexLayout>().Height = (Yoga.YGValue)30;
 			}
 			rows.GetComponent<FlexUi.FlexLayout>().Height = 585;
 			var panel = Picture(right, "Controls Panel", null);
@@ -429,9 +428,9 @@ internal static class ControlsArt
 		// start at 229 with width 561. Without one these become 20 and 155, with width 635.
 		Box(Picture(right, "Hardware", DeviceArt(device)).rectTransform, player.enabled ? 94 : 20, 8, 118, 90);
 		Box(Picture(right, "Current Instrument", map >= 0 ? Get(Badges[map]) : null).rectTransform, 1098, 15, 76, 76);
-		float mapX = player.enabled ? 229 : 155;
-		Field(type, mapX, 6, 790 - mapX);
-		Field(layout, mapX, 12, 790 - mapX);
+		float fieldX = player.enabled ? 229 : 155;
+		Field(deviceField, fieldX, 6, 790 - fieldX);
+		Field(schemeField, fieldX, 12, 790 - fieldX);
 		// A negative y lifts the action-map field up into the header row.
 		Field(mapField, 805, -51, 285);
 	}
@@ -537,15 +536,15 @@ internal static class ControlsArt
 		try
 		{
 			Transform root = row.transform;
-			var separated = row._page._bindingsList._bindingsData;
+			var items = row._page._bindingsList._bindingsData;
 			bool separatedBinding = false;
 			// Finds this row's entry in the list data. A binding counts as separated when the
 			// entry before it has a negative BindingIndex; such rows are pulled up 85 units and
 			// get no alternate label.
-			for (int i = 1; i < separated.Count; i++)
-				if (separated[i].Action?.Pointer == row._action?.Pointer
-					&& separated[i].BindingIndex == row._bindingIndex)
-				{ separatedBinding = separated[i - 1].BindingIndex < 0; break; }
+			for (int i = 1; i < items.Count; i++)
+				if (items[i].Action?.Pointer == row._action?.Pointer
+					&& items[i].BindingIndex == row._bindingIndex)
+				{ separatedBinding = items[i - 1].BindingIndex < 0; break; }
 			var layout = root.GetComponent<FlexUi.FlexLayout>();
 			layout.Width = Yoga.YGValue.Percent(43);
 			layout.MarginLeft = Yoga.YGValue.Percent(57);
