@@ -64,7 +64,7 @@ internal static class InstrumentIdentity {
         var family = Family(layout);
         if (family == null) return default;
         var description = device.description;
-        var vendor = Clean(description.interfaceName);
+        var interfaceName = Clean(description.interfaceName);
         var capabilities = description.capabilities;
         JsonDocument capabilityDocument = null;
         // Capability text longer than 131072 characters, or text that is not valid JSON, leaves
@@ -78,13 +78,13 @@ internal static class InstrumentIdentity {
         // later value into its slot.
         var key = new[] {
             // Canonical layout and backend interface.
-            Clean(layout), vendor,
+            Clean(layout), interfaceName,
             // Human-readable device information.
             Clean(description.manufacturer), Clean(description.product),
             // Native USB/HID capability JSON. Missing fields stay missing.
             Field(root, "vendorId"), Field(root, "productId"), Field(root, "subType"),
             Field(root, "transport"), Field(root, "connectionType"), Field(root, "busType"),
-            vendor == "XINPUT" ? XInputLink(root) : Field(root, "wireless"),
+            interfaceName == "XINPUT" ? XInputLink(root) : Field(root, "wireless"),
             family == "MIDI Drums" ? Field(root, "channel") : "",
             // Native serial number.
             Serial(description.serial)

@@ -143,7 +143,7 @@ internal static class InstrumentStore {
     /// it again.
     /// </summary>
     internal static void Lost(InputDevice device) { if (device == null) return; try {
-        var pointer = device.Pointer; active.Remove(pointer); }
+        active.Remove(device.Pointer); }
         // Ignore a queued disconnect for an object that can no longer be read.
         catch (Exception) { }
     }
@@ -166,25 +166,25 @@ internal static class InstrumentStore {
     /// An entry is offered only for the same key and only while no active connection has selected
     /// it.
     /// </summary>
-    private static bool Available(Entry row, Connection slot) => row.Key == slot.Key && !active.Values.Any(peer => peer.Selected == row);
+    private static bool Available(Entry row, Connection connection) => row.Key == connection.Key && !active.Values.Any(peer => peer.Selected == row);
     /// <summary>
     /// Returns an empty array for unknown or already matched devices and in read-only mode.
     /// </summary>
-    internal static string[] Candidates(InputDevice device) { var slot = Find(device); if (slot == null || slot.Selected != null || readOnly) return Array.Empty<string>();
-        return profile.Instruments.Where(row => Available(row, slot)).Select(row => row.Name).ToArray(); }
+    internal static string[] Candidates(InputDevice device) { var connection = Find(device); if (connection == null || connection.Selected != null || readOnly) return Array.Empty<string>();
+        return profile.Instruments.Where(row => Available(row, connection)).Select(row => row.Name).ToArray(); }
     private static Connection Require(InputDevice device) { if (readOnly) throw new InvalidOperationException("Instruments.json could not be read. Check the file and its backup."); return Find(device) ?? throw new InvalidOperationException("This instrument is no longer connected."); }
     /// <summary>
     /// Resolve runs again for the same key group, so a single remaining peer may be paired
     /// automatically and Shared or Conflict are recomputed.
     /// </summary>
-    internal static void Match(InputDevice device, string savedName) { var slot = Require(device); if (slot.Selected != null) throw new InvalidOperationException("This instrument is already matched.");
-        var row = profile.Instruments.Find(r => names.Equals(r.Name, savedName) && Available(r, slot)) ?? throw new InvalidOperationException("That saved instrument is no longer available.");
-        slot.Selected = row; slot.Confirmed = true; Resolve(active.Values.Where(peer => peer.Key == slot.Key).ToList()); }
-    private static void Change(InputDevice device, Action<Entry> edit) { var slot = Require(device); var row = slot.Selected ?? throw new InvalidOperationException("Choose a saved instrument first.");
+    internal static void Match(InputDevice device, string savedName) { var connection = Require(device); if (connection.Selected != null) throw new InvalidOperationException("This instrument is already matched.");
+        var row = profile.Instruments.Find(r => names.Equals(r.Name, savedName) && Available(r, connection)) ?? throw new InvalidOperationException("That saved instrument is no longer available.");
+        connection.Selected = row; connection.Confirmed = true; Resolve(active.Values.Where(peer => peer.Key == connection.Key).ToList()); }
+    private static void Change(InputDevice device, Action<Entry> edit) { var connection = Require(device); var row = connection.Selected ?? throw new InvalidOperationException("Choose a saved instrument first.");
         // Saves when entries are pending or the name or offset changed. Any exception, whether
         // from the edit or from Save, restores the old name and offset before it is rethrown.
         // Confirmed is set only after success.
-        var old = row.Name; var oldMs = row.Milliseconds; try { edit(row); if (dirty || old != row.Name || row.Milliseconds != oldMs) Save(); slot.Confirmed = true; } catch { row.Name = old; row.Milliseconds = oldMs; throw; } }
+        var old = row.Name; var oldMs = row.Milliseconds; try { edit(row); if (dirty || old != row.Name || row.Milliseconds != oldMs) Save(); connection.Confirmed = true; } catch { row.Name = old; row.Milliseconds = oldMs; throw; } }
     /// <summary>
     /// Trimming before validation turns " Bass " into "Bass".
     /// </summary>

@@ -12,10 +12,10 @@ namespace TourKeys;
 internal static class InstrumentTiming {
     internal static void Install(Harmony harmony) { foreach (var type in new[] { typeof(FiveFretController), typeof(PadController), typeof(FourLaneDrumsController) }) try {
         var target = AccessTools.DeclaredMethod(type, "Initialize") ?? throw new MissingMethodException(type.FullName, "Initialize");
-        harmony.Patch(target, postfix: new HarmonyMethod(typeof(InstrumentTiming), "Apply"));
+        harmony.Patch(target, postfix: new HarmonyMethod(typeof(InstrumentTiming), nameof(Apply)));
     } catch (Exception e) { Debug.LogWarning("Rebinding: instrument timing unavailable for " + type.Name + ". " + e.Message); } }
     // Resolve the player object, not InputManager's array index, because players can move between slots.
-    internal static InputDevice Device(Player player, bool drums) {
+    internal static InputDevice Device(Player player, bool midi) {
         var local = player?.TryCast<LocalPlayer>();
         if (local?.Profile == null || local.Profile.IsBot) return null;
         var players = GlobalVariables.Players?._players; var input = GlobalVariables.Input;
@@ -25,7 +25,7 @@ internal static class InstrumentTiming {
             // The player is matched by object pointer to find its slot index. Drum controllers use
             // the MIDI device when that slot has a MIDI pairing.
             if (slot == null || slot.Pointer != local.Pointer) continue;
-            var device = drums && input.HasMidiPairing(i) ? input.GetPlayerMidiDevice(i) : input.GetPlayerMainDevice(i);
+            var device = midi && input.HasMidiPairing(i) ? input.GetPlayerMidiDevice(i) : input.GetPlayerMainDevice(i);
             // A device that is not added is treated as no device.
             return device?.added == true ? device : null; }
         return null; }
