@@ -50,9 +50,9 @@ namespace TourKeys
                     // sees them together with the earlier accepted files.
                     Scheme[] converted = result.Concat(Read(manager, path, slot)).ToArray();
                     validate(converted);
-                    // 2097152 bytes is 2 MiB, measured on the UTF-8 encoding of the whole combined
-                    // list.
-                    if (Encoding.UTF8.GetByteCount(file.Encode(converted)) > 2097152)
+                    // The profile file's 2 MiB limit, measured on the UTF-8 encoding of the whole
+                    // combined list.
+                    if (Encoding.UTF8.GetByteCount(file.Encode(converted)) > ProfileFile<Scheme[]>.Limit)
                         throw new InvalidDataException("Converted profile is too large.");
                     result = converted;
                 }
@@ -104,8 +104,7 @@ namespace TourKeys
             // A missing Format or Layouts key throws KeyNotFoundException, which Import handles
             // like any other invalid file.
             Dictionary<string, JsonElement> root = Fields(document.RootElement);
-            JsonElement format = root["Format"];
-            string version = format.GetString();
+            string version = root["Format"].GetString();
             Dictionary<string, JsonElement> legacy = Fields(root["Layouts"]);
             // Stock schemes are keyed by display name, as legacy layout keys are; ToDictionary
             // throws if two share one.
@@ -255,36 +254,36 @@ namespace TourKeys
             var options = new HashSet<string>(StringComparer.Ordinal);
             // Each space-separated name becomes device + "/" + name, for example
             // "<Keyboard>/space".
-            void add(string names) {
+            void Add(string names) {
                 foreach (string name in names.Split(' ', StringSplitOptions.None))
                     options.Add(device + "/" + name);
             }
             switch (device) {
                 case "<Keyboard>":
-                    add("a b c d e f g h i j k l m n o p q r s t u v w x y z 1 2 3 4 5 6 7 8 9 0");
-                    add("space enter tab escape backspace upArrow downArrow leftArrow " +
+                    Add("a b c d e f g h i j k l m n o p q r s t u v w x y z 1 2 3 4 5 6 7 8 9 0");
+                    Add("space enter tab escape backspace upArrow downArrow leftArrow " +
                         "rightArrow leftShift rightShift leftCtrl rightCtrl leftAlt rightAlt alt");
-                    add("backquote quote semicolon comma period slash backslash leftBracket rightBracket minus equals");
-                    add("pageUp pageDown home end insert delete capsLock numLock scrollLock pause contextMenu");
-                    add("numpad0 numpad1 numpad2 numpad3 numpad4 numpad5 numpad6 numpad7 " +
+                    Add("backquote quote semicolon comma period slash backslash leftBracket rightBracket minus equals");
+                    Add("pageUp pageDown home end insert delete capsLock numLock scrollLock pause contextMenu");
+                    Add("numpad0 numpad1 numpad2 numpad3 numpad4 numpad5 numpad6 numpad7 " +
                         "numpad8 numpad9 numpadEnter numpadDivide numpadMultiply numpadPlus " +
                         "numpadMinus numpadPeriod numpadEquals");
-                    for(int i=1;i<=24;i++)add("f"+i);
+                    for(int i=1;i<=24;i++)Add("f"+i);
                     break;
                 case "<Gamepad>":
-                    add("buttonSouth buttonEast buttonWest buttonNorth leftTrigger " +
+                    Add("buttonSouth buttonEast buttonWest buttonNorth leftTrigger " +
                         "leftShoulder rightShoulder rightTrigger select start");
-                    add("dpad/up dpad/down dpad/left dpad/right leftStickPress rightStickPress");
+                    Add("dpad/up dpad/down dpad/left dpad/right leftStickPress rightStickPress");
                     foreach (string side in new[]{"leftStick","rightStick"})
                         foreach (string a in new[]{"up","down","left","right","x","y"})
-                            add(side+"/"+a);
+                            Add(side+"/"+a);
                     break;
                 case "<MidiDevice>":
                     // Notes are zero-padded to three digits, giving note000 through note127, plus
                     // pitchBend.
-                    for(int n=0;n<=127;n++)add("note"+n.ToString("000"));add("pitchBend");break;
+                    for(int n=0;n<=127;n++)Add("note"+n.ToString("000"));Add("pitchBend");break;
                 case "<FiveFretGuitar>":
-                    add("greenFret redFret yellowFret blueFret orangeFret dpad/up dpad/down " +
+                    Add("greenFret redFret yellowFret blueFret orangeFret dpad/up dpad/down " +
                         "dpad/left dpad/right select start tilt whammy");
                     // These entries skip the device prefix, so a five-fret scheme also accepts
                     // these controls of the named guitar layouts.
@@ -297,7 +296,7 @@ namespace TourKeys
                         options.Add("<RiffmasterGuitar>/leftStick/"+a);
                     break;
                 case "<FourLaneDrumkit>":
-                    add("redPad yellowPad bluePad greenPad yellowCymbal blueCymbal greenCymbal " +
+                    Add("redPad yellowPad bluePad greenPad yellowCymbal blueCymbal greenCymbal " +
                         "kick1 kick2 buttonSouth buttonEast buttonWest buttonNorth dpad/up dpad/down " +
                         "dpad/left dpad/right select start");
                     break;

@@ -16,7 +16,7 @@ internal sealed class ProfileFile<T> where T : class
     /// <summary>
     /// 2 * 1024 * 1024 = 2,097,152 bytes, checked before parsing.
     /// </summary>
-    private const int Limit = 2 * 1024 * 1024;
+    internal const int Limit = 2 * 1024 * 1024;
     private static readonly JsonSerializerOptions json = new() { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault };
     private readonly string file;
 

@@ -252,14 +252,14 @@ internal static class SettingsEntry
         foreach (var (device, key) in keys)
         {
             if (!device.added || !key.wasPressedThisFrame) continue;
-            var saidDevice = device; var name = wanted;
+            var name = wanted;
             StopMatching();
             matchedFrame = Time.frameCount;
             Guard(() =>
             {
-                InstrumentStore.Match(saidDevice, name);
+                InstrumentStore.Match(device, name);
                 CalibrationSync.Changed();
-                selected = saidDevice;
+                selected = device;
                 Show(ScreenMode.Instrument, message: name + " matched. Its saved timing is active.");
             });
             return;
@@ -622,12 +622,12 @@ internal static class SettingsEntry
         {
             var player = players![slot]?.TryCast<LocalPlayer>();
             if (player?.Profile is not { IsBot: false }) continue;
-            void add(InputDevice? device, bool midi)
+            void Add(InputDevice? device, bool midi)
             {
                 if (device?.added == true && InstrumentStore.Known(device)) joined.Add((slot, player, device, midi));
             }
-            add(input!.GetPlayerMainDevice(slot), false);
-            if (input.HasMidiPairing(slot)) add(input.GetPlayerMidiDevice(slot), true);
+            Add(input!.GetPlayerMainDevice(slot), false);
+            if (input.HasMidiPairing(slot)) Add(input.GetPlayerMidiDevice(slot), true);
         }
     }
 
@@ -743,7 +743,7 @@ internal static class SettingsEntry
         }
         else
         {
-            string device = InstrumentStore.Name(selected!);
+            string deviceName = InstrumentStore.Name(selected!);
             int? offset = InstrumentStore.Offset(selected!);
             // With no saved offset, the player's own timing is shown and used as the starting
             // draft.
@@ -751,7 +751,7 @@ internal static class SettingsEntry
             bool editing = screen == ScreenMode.Edit;
             // A MIDI device always gets the drums badge, whatever the profile's instrument.
             Instrument instrument = first.Midi ? Instrument.UniversalDrums : first.Player!.Profile.Instrument;
-            summary.Show(device, editing ? draft + " ms" : current + " ms",
+            summary.Show(deviceName, editing ? draft + " ms" : current + " ms",
                 first.Midi ? "MIDI drums" : selected!.displayName ?? "Player " + (first.Slot + 1),
                 null, first.Slot, ControlsArt.InstrumentBadge(instrument), false, false,
                 editing ? "New timing" : offset != null ? "Instrument timing" : "Player timing");
@@ -1300,7 +1300,7 @@ internal static class SettingsEntry
         var inputs = input?._playerInputs;
         var active = new List<(int Slot, Profile Profile, PlayerActions Actions)>();
 
-        void add(PlayerActions? actions, int slot, Profile profile)
+        void Add(PlayerActions? actions, int slot, Profile profile)
         {
             var device = actions?.CurrentDevice;
             if (device?.added != true || !device!.enabled) return;
@@ -1312,10 +1312,9 @@ internal static class SettingsEntry
         {
             var player = players![slot]?.TryCast<LocalPlayer>();
             if (player?.Profile is not { IsBot: false }) continue;
-            add(inputs![slot]?.Item1?._actions, slot, player.Profile);
-            if (input!.HasMidiPairing(slot)) add(inputs[slot]?.Item2?._actions, slot, player.Profile);
+            Add(inputs![slot]?.Item1?._actions, slot, player.Profile);
+            if (input!.HasMidiPairing(slot)) Add(inputs[slot]?.Item2?._actions, slot, player.Profile);
         }
-        used = 0;
         Sprite? emblem = active.Count == 1 ? ControlsArt.InstrumentArt(active[0].Profile.Instrument, active[0].Actions.CurrentDevice) : null;
         var picture = ControlsArt.Picture(preview!.transform.Find("Viewport"), "Player Instrument", emblem);
         picture.rectTransform.anchorMin = new Vector2(.67f, .36f);
@@ -1335,11 +1334,11 @@ internal static class SettingsEntry
             // shows as A B.
             if (scheme != null && !scheme.bindingGroup.StartsWith("custom-", StringComparison.Ordinal))
                 schemeName = Text("Input.ControlScheme." + scheme.name, scheme.name.Replace(".Default", "").Replace(".", " "));
-            string platform = profile.Instrument.ToLocalizedName();
+            string instrumentName = profile.Instrument.ToLocalizedName();
             // Without a badge sprite for the slot, the player number is written into the caption
             // instead.
-            if (!ControlsArt.Badge(slot)) platform = $"P{slot + 1}   ·   {platform}";
-            Next().Show(InstrumentStore.Name(device) ?? device.displayName ?? device.name, schemeName, platform, null, slot,
+            if (!ControlsArt.Badge(slot)) instrumentName = $"P{slot + 1}   ·   {instrumentName}";
+            Next().Show(InstrumentStore.Name(device) ?? device.displayName ?? device.name, schemeName, instrumentName, null, slot,
                 ControlsArt.InstrumentBadge(profile.Instrument), false, false, null);
             // Binding rows per device: one device gives min(5, 6) = 5, two give 7/2 - 1 = 2, three
             // give 1, four or more give 0, so the list stays short.
