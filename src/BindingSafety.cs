@@ -471,14 +471,14 @@ internal static class BindingSafety
                     yield break;
 
                 var dialogs = page._dialogManager;
-                string verb = action.GetLocalizedName();
+                string actionName = action.GetLocalizedName();
                 string cancel = Text("Menu.Common.Cancel", "Cancel");
 
                 if (duplicate)
                 {
                     dialogs.SpawnOneButtonDialog(
                         "Input already assigned",
-                        inputLabel + " is already assigned to " + verb + ". No bindings changed.",
+                        inputLabel + " is already assigned to " + actionName + ". No bindings changed.",
                         "OK",
                         Button(null));
                     yield break;
@@ -490,7 +490,7 @@ internal static class BindingSafety
                     ? other!.GetLocalizedName()
                     : count + " actions";
                 string message = inputLabel + " is already assigned to " + owner +
-                    ". Use it for " + verb + " too?";
+                    ". Use it for " + actionName + " too?";
 
                 if (swap)
                 {

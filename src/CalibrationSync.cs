@@ -24,12 +24,12 @@ namespace TourKeys
     /// <summary>Keeps calibration interactions explicitly per instrument.</summary>
     internal static class CalibrationSync
     {
-/// <summary>
-/// While true on the current thread, Active returns null, so every prefix here lets the game's
-/// original method run.
-/// </summary>
-[ThreadStatic]
-internal static bool Native;
+        /// <summary>
+        /// While true on the current thread, Active returns null, so every prefix here lets the
+        /// game's original method run.
+        /// </summary>
+        [ThreadStatic]
+        internal static bool Native;
         /// <summary>
         /// One slot per player index 0–3. PanelOpened fills a slot, and Tick clears it once that
         /// panel is destroyed or inactive.

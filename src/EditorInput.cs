@@ -93,7 +93,7 @@ internal static class EditorInput
     // of the next other action; without one, the jump is cancelled.
     private static bool Move(NavGroup __instance, ref int __0, bool __1, SelectionOrigin __2, ref bool __result)
     {
-        if (editor is null || !(__2 == SelectionOrigin.Keyboard)
+        if (editor is null || __2 != SelectionOrigin.Keyboard
             || __0 is not 1 and not -1) return true;
         // Navigating inside the page ends the quiet period.
         if (quietUntil > 0 && __instance.transform.IsChildOf(editor.transform)) quietUntil = 0;
@@ -120,7 +120,7 @@ internal static class EditorInput
             }
             // Rows with a negative BindingIndex are headers. Two null actions count as the same
             // action.
-            if (items[j].BindingIndex < 0 && !(items[j].Action?.Pointer == items[current].Action?.Pointer))
+            if (items[j].BindingIndex < 0 && items[j].Action?.Pointer != items[current].Action?.Pointer)
             {
                 // Header row of another action.
                 __0 = j - current;

@@ -327,12 +327,12 @@ internal static class Restore
 {
     internal static void EnableControls(SplashScreen __instance)
     {
-        var files = __instance.transform.Find("Controls Button");
+        var button = __instance.transform.Find("Controls Button");
         // The method stops unless the child exists and has a ButtonNavigatable component.
-        if (!files || !files.GetComponent<ButtonNavigatable>()) return;
-        files.gameObject.SetActive(true);
+        if (!button || !button.GetComponent<ButtonNavigatable>()) return;
+        button.gameObject.SetActive(true);
         // Passing true lets the parent search include inactive objects; the navigation group is
         // then marked dirty after the button becomes active.
-        files.GetComponentInParent<HierarchicalNavGroup>(true)?.SetHierarchyDirty();
+        button.GetComponentInParent<HierarchicalNavGroup>(true)?.SetHierarchyDirty();
     }
 }
