@@ -1326,8 +1326,8 @@ internal static class SettingsEntry
             var device = actions.CurrentDevice;
             // The MIDI scheme applies when this actions object's device is the player's paired
             // MIDI device; otherwise the player's main scheme.
-            var token = input!.HasMidiPairing(slot) && input.GetPlayerMidiDevice(slot)?.Pointer == device.Pointer ? input.GetPlayerMidiScheme(slot) : input.GetPlayerInputScheme(slot);
-            var scheme = actions.Asset.m_ControlSchemes.FirstOrDefault(s => s.name == token || s.bindingGroup == token);
+            var schemeId = input!.HasMidiPairing(slot) && input.GetPlayerMidiDevice(slot)?.Pointer == device.Pointer ? input.GetPlayerMidiScheme(slot) : input.GetPlayerInputScheme(slot);
+            var scheme = actions.Asset.m_ControlSchemes.FirstOrDefault(s => s.name == schemeId || s.bindingGroup == schemeId);
             string schemeName = scheme?.name ?? "";
             // Custom schemes keep their own name; stock ones use the localized scheme string,
             // falling back to the name with .Default removed and dots as spaces, so A.B.Default
@@ -1342,16 +1342,16 @@ internal static class SettingsEntry
                 ControlsArt.InstrumentBadge(profile.Instrument), false, false, null);
             // Binding rows per device: one device gives min(5, 6) = 5, two give 7/2 - 1 = 2, three
             // give 1, four or more give 0, so the list stays short.
-            int many = Math.Min(5, 7 / active.Count - 1);
+            int bindingRows = Math.Min(5, 7 / active.Count - 1);
             string? map = MapFor(profile.Instrument);
-            if (many > 0 && map != null && scheme != null && actions.Asset?.FindActionMap(map, false)?.m_Actions is { } mapped)
+            if (bindingRows > 0 && map != null && scheme != null && actions.Asset?.FindActionMap(map, false)?.m_Actions is { } mapped)
                 foreach (var action in mapped)
                 {
                     string right = AssignedControls(action, device, scheme.bindingGroup);
                     if (right.Length == 0) continue;
                     Next().Show(action.GetLocalizedName(), right, null, action.GetActionGlyph(profile.LeftyFlip), -1, null,
                         device.layout == "Keyboard", emblem, null);
-                    if (--many == 0) break;
+                    if (--bindingRows == 0) break;
                 }
         }
         while (used < rows.Count) rows[used++].Root.gameObject.SetActive(false);

@@ -19,8 +19,8 @@ namespace TourKeys.Tests;
 
 public class InstrumentTests
 {
-    private static InputDevice Device(string layout, string product, string serial = null, string capabilities = null, string vendor = "HID") =>
-        new(layout, product, "!buttonSouth") { description = new InputDeviceDescription { interfaceName = vendor, product = product, serial = serial, capabilities = capabilities } };
+    private static InputDevice Device(string layout, string product, string serial = null, string capabilities = null, string interfaceName = "HID") =>
+        new(layout, product, "!buttonSouth") { description = new InputDeviceDescription { interfaceName = interfaceName, product = product, serial = serial, capabilities = capabilities } };
 
     internal static InputDevice Plug(string layout, string product) => InputSystem.AddDevice(Device(layout, product));
 
@@ -93,7 +93,7 @@ public class InstrumentTests
         Assert.Equal("MIDI Drums", InstrumentIdentity.Read(new Minis.MidiDevice("Kit")).Family);
 
         // XInput reads the wired/wireless link from bit 2 of the flags; other backends read "wireless".
-        string XInput(string capabilities) => Key(Device("Gamepad", "Pad", capabilities: capabilities, vendor: "XInput"));
+        string XInput(string capabilities) => Key(Device("Gamepad", "Pad", capabilities: capabilities, interfaceName: "XInput"));
         Assert.Equal(XInput("{\"flags\":1}"), XInput("{\"flags\":0}"));
         Assert.NotEqual(XInput("{\"flags\":0}"), XInput("{\"flags\":2}"));
         Assert.NotEqual(Key(Device("Gamepad", "Pad", capabilities: "{\"wireless\":true}")), Key(Device("Gamepad", "Pad")));
