@@ -236,7 +236,7 @@ internal static class SettingsEntry
 
     /// <summary>
     /// Called each tick on the Match screen; the first pressed key on a still-added device wins.
-    /// Device and name are copied before StopMatching clears wanted, and matching stops before the
+    /// The name is copied before StopMatching clears wanted, and matching stops before the
     /// Guard so a failure cannot leave it listening.
     /// </summary>
     private static void PollMatch()
